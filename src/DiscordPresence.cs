@@ -16,6 +16,8 @@ namespace ZalraRa
         private const string AppId = "YOUR_DISCORD_APP_ID";
         private const string LargeImageKey = "logo";   // Asset name in Discord dev portal (lowercase; no leading digits; no dashes)
         private const string LargeImageText = "ZenreDex";
+        // The game client's process name; its executable is this name plus ".exe".
+        internal const string GameProcess = "MapleStory";
 
         // Discord IPC opcodes
         private const int OP_HANDSHAKE = 0;
@@ -164,7 +166,7 @@ namespace ZalraRa
             try
             {
                 // Only the first matching process is used when several are running.
-                Process[] ms = Process.GetProcessesByName("MapleStory");
+                Process[] ms = Process.GetProcessesByName(GameProcess);
                 if (ms.Length > 0) pid = ms[0].Id;
             }
             catch { }
