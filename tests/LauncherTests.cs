@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -82,7 +83,7 @@ namespace ZalraRa.Tests
             File.Delete(missing);
             using (PatcherForm form = new PatcherForm())
             {
-                ShowUntil(form, delegate { return form._play.Enabled; });
+                ShowUntil(form, () => form._play.Enabled);
                 Assert.True(form._play.Enabled, form._status.Text);
             }
             Assert.Equal(File.ReadAllText(Www + "patch/version.txt"), File.ReadAllText(wrong));
@@ -95,9 +96,26 @@ namespace ZalraRa.Tests
             using (PatcherForm form = new PatcherForm())
             {
                 form.ServerUrl = "http://127.0.0.1:9/";
-                ShowUntil(form, delegate { return form._status.Text.StartsWith("Erro"); });
+                ShowUntil(form, () => form._status.Text.StartsWith("Erro"));
                 Assert.StartsWith("Erro ao atualizar: ", form._status.Text);
                 Assert.False(form._play.Enabled);
+            }
+        }
+
+        [Fact]
+        public void WindowShowsBannersNewsAndRankingWithAvatarsAndFiltersByName()
+        {
+            using (PatcherForm form = new PatcherForm())
+            {
+                ShowUntil(form, () => form._ranking.Count(r => r.Img != null) == 3);
+                Assert.Equal("Nova regiao aberta", form._banners.Last().Titulo);
+                Assert.Equal("08/12 09:00  Patch: Correcoes de balanceamento", form._newsList.Items.Cast<string>().Last());
+                // The last entry has no Avatar and keeps the empty box.
+                Assert.Equal(new[] { true, true, true, false }, form._ranking.Select(r => r.Img != null));
+                form._search.Text = "KAI";
+                Assert.Equal(new[] { "Kaizer", "kairo" }, form.VisibleRanking().Select(r => r.Name));
+                form._search.Text = "";
+                Assert.Equal(4, form.VisibleRanking().Count);
             }
         }
 
@@ -105,7 +123,7 @@ namespace ZalraRa.Tests
         public void PlayStartsTheGameAndClosesTheLauncher()
         {
             PatcherForm form = new PatcherForm();
-            ShowUntil(form, delegate { return form._play.Enabled; });
+            ShowUntil(form, () => form._play.Enabled);
             form._play.PerformClick();
             Assert.True(form.IsDisposed, form._status.Text);
         }

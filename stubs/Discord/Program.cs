@@ -46,8 +46,7 @@ internal static class Program
         byte[] hdr = Read(pipe, 8);
         int op = BitConverter.ToInt32(hdr, 0);
         string json = Encoding.UTF8.GetString(Read(pipe, BitConverter.ToInt32(hdr, 4)));
-        string[] names = { "HANDSHAKE", "FRAME", "CLOSE", "PING", "PONG" };
-        Console.WriteLine((op >= 0 && op < names.Length ? names[op] : "OP " + op) + ": " + json);
+        Console.WriteLine((op >= 0 && op < 5 ? "HANDSHAKE FRAME CLOSE PING PONG".Split(' ')[op] : "OP " + op) + ": " + json);
         return op;
     }
 
