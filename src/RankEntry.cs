@@ -13,6 +13,6 @@ namespace ZalraRa
         public string Job = "";
         public string Guild = "";
         public string Avatar = "";
-        public System.Drawing.Image Img;
+        public Image Img;
     }
 }
